@@ -1,0 +1,8 @@
+namespace RoboSharpControl
+{
+    internal enum DfuBoard
+    {
+        H743,
+        F407
+    }
+}
