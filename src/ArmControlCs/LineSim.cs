@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO.Ports;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace RoboSharpControl {
@@ -75,6 +76,9 @@ namespace RoboSharpControl {
                 waitingAck = false;
                 txQueue.Clear();
             }
+            // Mono never raises DataReceived: poll the open port instead.
+            if (Type.GetType("Mono.Runtime") != null)
+                new Thread(delegate() { while (sp.IsOpen) { OnDataReceived(sp, null); Thread.Sleep(20); } }) { IsBackground = true }.Start();
             RaiseStatus("Opened " + portName);
             SendRaw(new byte[] { PingChar });
             EnqueueLine("M211 S0");

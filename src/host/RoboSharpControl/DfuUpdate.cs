@@ -42,6 +42,7 @@ namespace RoboSharpControl
         {
             string[] candidates =
             {
+                Environment.GetEnvironmentVariable("STM32_PROGRAMMER_CLI") ?? "",
                 @"C:\Program Files\STMicroelectronics\STM32Cube\STM32CubeProgrammer\bin\STM32_Programmer_CLI.exe",
                 @"C:\Program Files (x86)\STMicroelectronics\STM32Cube\STM32CubeProgrammer\bin\STM32_Programmer_CLI.exe"
             };
