@@ -18,6 +18,8 @@ import os
 import pty
 import re
 import select
+import signal
+import sys
 import time
 import tty
 
@@ -233,6 +235,7 @@ def main():
     parser.add_argument('--dfu-dir', default=os.environ.get('ROBO_DFU_DIR', '/tmp/robo-dfu'))
     args = parser.parse_args()
     os.makedirs(args.dfu_dir, exist_ok=True)
+    signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))
     boards = [Board('H743', args.port, args.dfu_dir, args.picture)]
     if args.port407:
         boards.append(Board('F407', args.port407, args.dfu_dir))
