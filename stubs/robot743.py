@@ -95,15 +95,19 @@ class Board:
                 if self.rx:
                     line = self.rx.decode(errors='replace').strip()
                     self.rx = b''
-                    if self.hold or any(t[2] == 'ack' for t in self.timers):
+                    if self.waiting():
                         self.pending.append(line)
                     else:
                         self.line(line)
             elif byte >= 32:
                 self.rx += bytes([byte])
 
+    def waiting(self):
+        # An M0 hold or a G4 dwell whose ACK is still due: lines wait until it ends.
+        return self.hold or any(t[2] == 'ack' for t in self.timers)
+
     def drain(self):
-        while self.pending and not self.hold and not any(t[2] == 'ack' for t in self.timers):
+        while self.pending and not self.waiting():
             self.line(self.pending.pop(0))
 
     def ping(self):

@@ -37,11 +37,11 @@ namespace RoboSharpControl
             ArmKinematics.StickFigure fig = ArmKinematics.Forward(pose);
             float scale = Math.Min(ClientSize.Width, ClientSize.Height) * 0.42f / Math.Max(ArmKinematics.ErectMm, 1f);
             PointF origin = new PointF(ClientSize.Width * 0.5f, ClientSize.Height * 0.5f);
+            float step = ArmKinematics.ErectMm / 4f;
             using (Pen floor = new Pen(Color.FromArgb(60, 76, 92), 1f))
             {
                 for (int i = -4; i <= 4; i++)
                 {
-                    float step = ArmKinematics.ErectMm / 4f;
                     g.DrawLine(floor, Project(i * step, -4 * step, fig.Base.Z, origin, scale), Project(i * step, 4 * step, fig.Base.Z, origin, scale));
                     g.DrawLine(floor, Project(-4 * step, i * step, fig.Base.Z, origin, scale), Project(4 * step, i * step, fig.Base.Z, origin, scale));
                 }
