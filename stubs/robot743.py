@@ -103,8 +103,8 @@ class Board:
                 self.rx += bytes([byte])
 
     def waiting(self):
-        # An M0 hold or a G4 dwell whose ACK is still due: lines wait until it ends.
-        return self.hold or any(t[2] == 'ack' for t in self.timers)
+        # An M0 hold, a G4 dwell whose ACK is still due or a pending G28: lines wait until it ends.
+        return self.hold or any(t[2] in ('ack', 'home') for t in self.timers)
 
     def drain(self):
         while self.pending and not self.waiting():

@@ -85,6 +85,7 @@ namespace RoboSharpControl.Tests
                 Assert.True(StandIn.Pump(() => (int)StandIn.Field(form, "playIndex") < 0, 3000));
                 Assert.True(((Button)StandIn.Field(form, "gcodeRunButton")).Enabled);
                 robot.Close();
+                StandIn.Stop(form);
             }
         }
     }

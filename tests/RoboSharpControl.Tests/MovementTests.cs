@@ -1,0 +1,115 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace RoboSharpControl.Tests
+{
+    public class MovementTests : IDisposable
+    {
+        private readonly string link = Path.Combine(StandIn.Temp, "tty743-" + Guid.NewGuid().ToString("N"));
+        private readonly StandIn board;
+        private readonly MainForm form;
+        private readonly RobotSerial robot;
+        private readonly RichTextBox log;
+
+        public MovementTests()
+        {
+            board = StandIn.Board(link, null);
+            form = new MainForm(new string[0]);
+            IntPtr handle = form.Handle;
+            robot = (RobotSerial)StandIn.Field(form, "robot");
+            log = (RichTextBox)StandIn.Field(form, "logBox");
+        }
+
+        public void Dispose()
+        {
+            robot.Close();
+            StandIn.Stop(form);
+            form.Dispose();
+            board.Dispose();
+        }
+
+        private void Connect()
+        {
+            robot.Open(link);
+            Assert.True(StandIn.Pump(() => !robot.IsBusy, 3000));
+        }
+
+        private string Act(string slider)
+        {
+            return ((Label)StandIn.Field(StandIn.Field(form, slider), "liveLabel")).Text;
+        }
+
+        [Fact]
+        public void Home231ErectEndsErect()
+        {
+            Connect();
+            StandIn.Call(form, "OnHome231Erect", null, EventArgs.Empty);
+            Assert.True(StandIn.Pump(() => log.Text.Contains(">HOME: X DONE") && !robot.IsBusy && Act("j2") == "act 90.0°", 5000), Act("j2"));
+            Assert.Equal("act 0.0°", Act("j1"));
+            Assert.Contains(">HOME: Y DONE", log.Text);
+        }
+
+        [Fact]
+        public void JogMovesTheJointAndThePulsePanelFollows()
+        {
+            Connect();
+            object j2 = StandIn.Field(form, "j2");
+            StandIn.Call(j2, "JogBy", 1);
+            float target = (float)j2.GetType().GetProperty("ValueDeg").GetValue(j2);
+            Label count = ((Label[])StandIn.Field(form, "pulse743"))[1];
+            Assert.True(StandIn.Pump(() => Act("j2") == string.Format(CultureInfo.InvariantCulture, "act {0:0.0}°", target) && count.Text != "—" && count.Text != "0", 3000), count.Text);
+            Assert.Contains(string.Format(CultureInfo.InvariantCulture, "> G0 Y{0:0.000} F", target), log.Text);
+
+            Button zero = FindButton(form, "M218");
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(zero, new object[] { EventArgs.Empty });
+            Assert.True(StandIn.Pump(() => count.Text == "0", 3000), count.Text);
+        }
+
+        [Fact]
+        public void PointPlaySendsEachPointAndItsDwell()
+        {
+            RichTextBox points = (RichTextBox)StandIn.Field(form, "poseBox");
+            ((NumericUpDown)StandIn.Field(form, "dwellBox")).Value = 0.2m;
+            points.Text = "P1  J1=10.000  J2=0.000  J3=0.000  J4=0.000  G=0.000  F=40.000\nP2  J1=20.000  J2=0.000  J3=0.000  J4=0.000  G=0.000  F=40.000\n";
+
+            StandIn.Call(form, "OnPlayPoses", null, EventArgs.Empty);
+            Assert.Contains("Point Play: not connected", log.Text);
+
+            Connect();
+            StandIn.Call(form, "OnPlayPoses", null, EventArgs.Empty);
+            Assert.True(StandIn.Pump(() => (int)StandIn.Field(form, "posePlayIndex") < 0 && !robot.IsBusy, 5000));
+            string text = log.Text;
+            int first = text.IndexOf("> G0 X10.000 ", StringComparison.Ordinal);
+            int second = text.IndexOf("> G0 X20.000 ", StringComparison.Ordinal);
+            Assert.True(first >= 0 && second > first, text);
+            Assert.Contains("> G4 P200", text.Substring(first, second - first));
+            Assert.Contains("> G4 P200", text.Substring(second));
+            Assert.Equal("act 20.0°", Act("j1"));
+        }
+
+        [Fact]
+        public void JogFileLinesAreSent()
+        {
+            Connect();
+            File.WriteAllText(Path.Combine(Path.GetTempPath(), "RoboSharpJog.txt"), "G0 Z7 F40\n");
+            Assert.True(StandIn.Pump(() => log.Text.Contains("jog-file G0 Z7 F40") && Act("j3") == "act 7.0°", 3000), log.Text);
+        }
+
+        private static Button FindButton(Control parent, string text)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                Button found = child as Button;
+                if (found == null || found.Text != text)
+                    found = FindButton(child, text);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+    }
+}
