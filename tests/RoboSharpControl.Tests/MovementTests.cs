@@ -27,7 +27,9 @@ namespace RoboSharpControl.Tests
         public void Dispose()
         {
             robot.Close();
-            StandIn.Stop(form);
+            // The form was never shown, so it is never closed: stop its timers as OnFormClosed does.
+            ((Timer)StandIn.Field(form, "pumpTimer")).Stop();
+            ((System.Threading.Timer)StandIn.Field(form, "pumpThread")).Dispose();
             form.Dispose();
             board.Dispose();
         }
@@ -57,9 +59,9 @@ namespace RoboSharpControl.Tests
         public void JogMovesTheJointAndThePulsePanelFollows()
         {
             Connect();
-            object j2 = StandIn.Field(form, "j2");
+            JointSlider j2 = (JointSlider)StandIn.Field(form, "j2");
             StandIn.Call(j2, "JogBy", 1);
-            float target = (float)j2.GetType().GetProperty("ValueDeg").GetValue(j2);
+            float target = j2.ValueDeg;
             Label count = ((Label[])StandIn.Field(form, "pulse743"))[1];
             Assert.True(StandIn.Pump(() => Act("j2") == string.Format(CultureInfo.InvariantCulture, "act {0:0.0}°", target) && count.Text != "—" && count.Text != "0", 3000), count.Text);
             Assert.Contains(string.Format(CultureInfo.InvariantCulture, "> G0 Y{0:0.000} F", target), log.Text);
@@ -67,6 +69,34 @@ namespace RoboSharpControl.Tests
             Button zero = FindButton(form, "M218");
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(zero, new object[] { EventArgs.Empty });
             Assert.True(StandIn.Pump(() => count.Text == "0", 3000), count.Text);
+        }
+
+        [Fact]
+        public void GcodeRunHoldsAtM0AndWaitsForHomeDone()
+        {
+            RichTextBox gcode = (RichTextBox)StandIn.Field(form, "gcodeBox");
+            Func<bool> paused = () => (bool)StandIn.Field(form, "gcodeHostPaused");
+
+            StandIn.Call(form, "OnPlay", null, EventArgs.Empty);
+            Assert.Contains("G-code Play: not connected", log.Text);
+
+            Connect();
+            gcode.Text = "G90\nG0 X10 F40\nG28 S1 X0\nG0 X5 F40\n";
+            StandIn.Call(form, "OnPlay", null, EventArgs.Empty);
+            Assert.True(StandIn.Pump(paused, 3000));
+            StandIn.Pump(() => false, 500);
+            Assert.True(paused());
+            Assert.DoesNotContain("G28 running", log.Text);
+
+            StandIn.Call(form, "OnResumeGcode", null, EventArgs.Empty);
+            Assert.True(StandIn.Pump(() => (bool)StandIn.Field(form, "gcodeWaitHome"), 3000));
+            Assert.True(StandIn.Pump(() => log.Text.Contains("HOME DONE — G-code continues"), 3000));
+            Assert.True(StandIn.Pump(paused, 3000));
+            Assert.Contains(">HOME: X DONE", log.Text);
+
+            StandIn.Call(form, "OnResumeGcode", null, EventArgs.Empty);
+            Assert.True(StandIn.Pump(() => (int)StandIn.Field(form, "playIndex") < 0, 3000));
+            Assert.True(((Button)StandIn.Field(form, "gcodeRunButton")).Enabled);
         }
 
         [Fact]

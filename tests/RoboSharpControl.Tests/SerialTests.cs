@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using System.Windows.Forms;
 using Xunit;
 
 namespace RoboSharpControl.Tests
@@ -49,43 +48,6 @@ namespace RoboSharpControl.Tests
                 Assert.False(robot.IsBusy);
                 robot.EnqueueLine("G0 X7");
                 Assert.True(StandIn.Pump(() => j1 == 7f, 3000));
-            }
-        }
-
-        [Fact]
-        public void GcodeRunHoldsAtM0AndWaitsForHomeDone()
-        {
-            using (MainForm form = new MainForm(new string[0]))
-            {
-                IntPtr handle = form.Handle;
-                RobotSerial robot = (RobotSerial)StandIn.Field(form, "robot");
-                RichTextBox gcode = (RichTextBox)StandIn.Field(form, "gcodeBox");
-                RichTextBox log = (RichTextBox)StandIn.Field(form, "logBox");
-                Func<bool> paused = () => (bool)StandIn.Field(form, "gcodeHostPaused");
-
-                StandIn.Call(form, "OnPlay", null, EventArgs.Empty);
-                Assert.Contains("G-code Play: not connected", log.Text);
-
-                robot.Open(link);
-                Assert.True(StandIn.Pump(() => !robot.IsBusy, 3000));
-                gcode.Text = "G90\nG0 X10 F40\nG28 S1 X0\nG0 X5 F40\n";
-                StandIn.Call(form, "OnPlay", null, EventArgs.Empty);
-                Assert.True(StandIn.Pump(paused, 3000));
-                StandIn.Pump(() => false, 500);
-                Assert.True(paused());
-                Assert.DoesNotContain("G28 running", log.Text);
-
-                StandIn.Call(form, "OnResumeGcode", null, EventArgs.Empty);
-                Assert.True(StandIn.Pump(() => (bool)StandIn.Field(form, "gcodeWaitHome"), 3000));
-                Assert.True(StandIn.Pump(() => log.Text.Contains("HOME DONE — G-code continues"), 3000));
-                Assert.True(StandIn.Pump(paused, 3000));
-                Assert.Contains(">HOME: X DONE", log.Text);
-
-                StandIn.Call(form, "OnResumeGcode", null, EventArgs.Empty);
-                Assert.True(StandIn.Pump(() => (int)StandIn.Field(form, "playIndex") < 0, 3000));
-                Assert.True(((Button)StandIn.Field(form, "gcodeRunButton")).Enabled);
-                robot.Close();
-                StandIn.Stop(form);
             }
         }
     }

@@ -74,13 +74,6 @@ namespace RoboSharpControl.Tests
             owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
         }
 
-        // A form that was never shown is never closed: stop its timers as OnFormClosed does.
-        public static void Stop(Form form)
-        {
-            ((System.Windows.Forms.Timer)Field(form, "pumpTimer")).Stop();
-            ((System.Threading.Timer)Field(form, "pumpThread")).Dispose();
-        }
-
         public void Dispose()
         {
             try
