@@ -130,7 +130,7 @@ namespace RoboSharpControl
         }
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            if (e.CloseReason == CloseReason.UserClosing)
+            if (e.CloseReason != CloseReason.None)
             {
                 SaveWindowBounds();
                 SaveSplitterDistances();
@@ -138,7 +138,7 @@ namespace RoboSharpControl
                 settings.Save();
                 if (cameraPage != null)
                     cameraPage.StopVideo();
-                CloseLog.WriteClosing(e.CloseReason, true, false);
+                CloseLog.WriteClosing(e.CloseReason, e.CloseReason == CloseReason.UserClosing, false);
             }
             else
             {
@@ -1986,7 +1986,7 @@ namespace RoboSharpControl
                 len = poseMarkLen;
             }
             int lineA = poseBox.GetLineFromCharIndex(sel);
-            int lineB = poseBox.GetLineFromCharIndex(sel + len);
+            int lineB = poseBox.GetLineFromCharIndex(sel + Math.Max(len - 1, 0));
             if (lineB < lineA)
                 lineB = lineA;
             string[] lines = poseBox.Lines;
@@ -2093,7 +2093,7 @@ namespace RoboSharpControl
             if (poseBox.TextLength < 1)
                 return;
             int lineA = poseBox.GetLineFromCharIndex(poseBox.SelectionStart);
-            int lineB = poseBox.GetLineFromCharIndex(poseBox.SelectionStart + poseBox.SelectionLength);
+            int lineB = poseBox.GetLineFromCharIndex(poseBox.SelectionStart + Math.Max(poseBox.SelectionLength - 1, 0));
             if (lineB < lineA)
                 lineB = lineA;
             string[] lines = poseBox.Lines;

@@ -34,6 +34,19 @@ namespace RoboSharpControl.Tests
 
                 robot.Open(link);
                 Assert.True(StandIn.Pump(() => robot.LastIdent.StartsWith(">Hy: Robot743", StringComparison.Ordinal), 3000));
+
+                // The log window closed while the worker runs: the program stays up and the flash goes on.
+                File.WriteAllBytes(image, DfuSe(Encoding.ASCII.GetBytes("RoboGrok H743 firmware image 2")));
+                Assert.Null(DfuUpdate.EnterDfu(DfuBoard.H743, robot));
+                using (Form owner = new Form())
+                {
+                    owner.Show();
+                    DfuUpdate.Run(owner, DfuBoard.H743, image, null);
+                    owner.OwnedForms[0].Close();
+                    string dfu = Path.Combine(StandIn.Temp, "dfu");
+                    Assert.True(StandIn.Pump(() => File.ReadAllText(Path.Combine(dfu, "H743.flash")) == "RoboGrok H743 firmware image 2" &&
+                        !File.Exists(Path.Combine(dfu, "H743.dfu-mode")), 30000));
+                }
             }
         }
 

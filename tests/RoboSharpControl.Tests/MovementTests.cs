@@ -22,6 +22,9 @@ namespace RoboSharpControl.Tests
             IntPtr handle = form.Handle;
             robot = (RobotSerial)StandIn.Field(form, "robot");
             log = (RichTextBox)StandIn.Field(form, "logBox");
+            // Points and G-code are saved in the test folder, not in the Personal folder.
+            foreach (string name in new string[] { "sequencePath", "gcodePath" })
+                typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Path.Combine(StandIn.Temp, name));
         }
 
         public void Dispose()
@@ -119,6 +122,30 @@ namespace RoboSharpControl.Tests
             Assert.Contains("> G4 P200", text.Substring(first, second - first));
             Assert.Contains("> G4 P200", text.Substring(second));
             Assert.Equal("act 20.0°", Act("j1"));
+        }
+
+        [Fact]
+        public void AWholePointLineSelectedEndsBeforeTheNextLine()
+        {
+            RichTextBox points = (RichTextBox)StandIn.Field(form, "poseBox");
+            points.Text = "P1  J1=10.000  J2=0.000  J3=0.000  J4=0.000  G=0.000  F=40.000\nP2  J1=20.000  J2=0.000  J3=0.000  J4=0.000  G=0.000  F=40.000\n" +
+                "P3  J1=30.000  J2=0.000  J3=0.000  J4=0.000  G=0.000  F=40.000\n";
+            // P2 marked as a whole line, up to the start of P3, as RememberPoseMark keeps it.
+            int start = points.GetFirstCharIndexFromLine(1);
+            points.Select(start, 0);
+            typeof(MainForm).GetField("poseMarkStart", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, start);
+            typeof(MainForm).GetField("poseMarkLen", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, points.GetFirstCharIndexFromLine(2) - start);
+            Assert.Equal(new int[] { 1 }, typeof(MainForm).GetMethod("SelectedPoseOrder", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null));
+        }
+
+        [Fact]
+        public void ShutdownClosesAndSavesLikeTheCloseButton()
+        {
+            File.Delete(AppSettings.FilePath());
+            FormClosingEventArgs closing = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+            StandIn.Call(form, "OnFormClosing", closing);
+            Assert.False(closing.Cancel);
+            Assert.True(File.Exists(AppSettings.FilePath()));
         }
 
         [Fact]

@@ -337,13 +337,19 @@ namespace RoboSharpControl
 
         public void Append(string text)
         {
-            if (string.IsNullOrEmpty(text))
+            if (string.IsNullOrEmpty(text) || this.IsDisposed)
             {
                 return;
             }
             if (this.InvokeRequired)
             {
-                this.BeginInvoke(new Action(delegate() { this.Append(text); }));
+                try
+                {
+                    this.BeginInvoke(new Action(delegate() { this.Append(text); }));
+                }
+                catch (InvalidOperationException)
+                {
+                }
                 return;
             }
             logBox.AppendText(text + Environment.NewLine);
