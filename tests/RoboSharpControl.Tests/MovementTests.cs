@@ -24,7 +24,7 @@ namespace RoboSharpControl.Tests
             log = (RichTextBox)StandIn.Field(form, "logBox");
             // Points and G-code are saved in the test folder, not in the Personal folder.
             foreach (string name in new string[] { "sequencePath", "gcodePath" })
-                typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, Path.Combine(StandIn.Temp, name));
+                StandIn.SetField(form, name, Path.Combine(StandIn.Temp, name));
         }
 
         public void Dispose()
@@ -133,9 +133,9 @@ namespace RoboSharpControl.Tests
             // P2 marked as a whole line, up to the start of P3, as RememberPoseMark keeps it.
             int start = points.GetFirstCharIndexFromLine(1);
             points.Select(start, 0);
-            typeof(MainForm).GetField("poseMarkStart", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, start);
-            typeof(MainForm).GetField("poseMarkLen", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, points.GetFirstCharIndexFromLine(2) - start);
-            Assert.Equal(new int[] { 1 }, typeof(MainForm).GetMethod("SelectedPoseOrder", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null));
+            StandIn.SetField(form, "poseMarkStart", start);
+            StandIn.SetField(form, "poseMarkLen", points.GetFirstCharIndexFromLine(2) - start);
+            Assert.Equal(new int[] { 1 }, StandIn.Call(form, "SelectedPoseOrder"));
         }
 
         [Fact]
