@@ -486,18 +486,15 @@ namespace RoboSharpControl
         {
             if (driveBox[axisIndex].Mode != 0)
             {
-                SetNudRange(ppuBox[axisIndex], 2, new decimal(1, 0, 0, false, 2),
-                    new decimal(100), new decimal(1, 0, 0, false, 1));
-                SetNudRange(hoffBox[axisIndex], 0, new decimal(500), new decimal(2500),
-                    new decimal(10));
-                SetNudRange(travelBox[axisIndex], 1, 1m, new decimal(720), 1m);
+                SetNudRange(ppuBox[axisIndex], 2, 0.01m, 100m, 0.1m);
+                SetNudRange(hoffBox[axisIndex], 0, 500m, 2500m, 10m);
+                SetNudRange(travelBox[axisIndex], 1, 1m, 720m, 1m);
             }
             else
             {
-                SetNudRange(ppuBox[axisIndex], 1, new decimal(1, 0, 0, false, 1),
-                    new decimal(100000), 1m);
-                SetNudRange(hoffBox[axisIndex], 1, new decimal(-180), new decimal(180), 1m);
-                SetNudRange(travelBox[axisIndex], 1, 1m, new decimal(720), 1m);
+                SetNudRange(ppuBox[axisIndex], 1, 0.1m, 100000m, 1m);
+                SetNudRange(hoffBox[axisIndex], 1, -180m, 180m, 1m);
+                SetNudRange(travelBox[axisIndex], 1, 1m, 720m, 1m);
             }
         }
 
@@ -823,8 +820,8 @@ namespace RoboSharpControl
 
                 NumericUpDown ppu = new BigNumericUpDown();
                 ppu.DecimalPlaces = 1;
-                ppu.Minimum = new decimal(1, 0, 0, false, 1);
-                ppu.Maximum = new decimal(100000);
+                ppu.Minimum = 0.1m;
+                ppu.Maximum = 100000m;
                 ppu.Increment = 1m;
                 ppu.Dock = DockStyle.Left;
                 ppu.Width = 160;
@@ -888,8 +885,8 @@ namespace RoboSharpControl
 
                 NumericUpDown hoff = new BigNumericUpDown();
                 hoff.DecimalPlaces = 1;
-                hoff.Minimum = new decimal(-180);
-                hoff.Maximum = new decimal(180);
+                hoff.Minimum = -180m;
+                hoff.Maximum = 180m;
                 hoff.Increment = 1m;
                 hoff.Dock = DockStyle.Top;
                 hoff.Height = 32;
@@ -901,7 +898,7 @@ namespace RoboSharpControl
                 NumericUpDown rotation = new BigNumericUpDown();
                 rotation.DecimalPlaces = 1;
                 rotation.Minimum = 1m;
-                rotation.Maximum = new decimal(720);
+                rotation.Maximum = 720m;
                 rotation.Increment = 1m;
                 rotation.Dock = DockStyle.Top;
                 rotation.Height = 32;
@@ -1027,7 +1024,7 @@ namespace RoboSharpControl
 
                 NumericUpDown vel = new BigNumericUpDown();
                 vel.DecimalPlaces = 1;
-                vel.Minimum = new decimal(1, 0, 0, false, 1);
+                vel.Minimum = 0.1m;
                 vel.Maximum = 1000m;
                 vel.Increment = 1m;
                 vel.Dock = DockStyle.Left;
