@@ -93,8 +93,8 @@ namespace RoboSharpControl
             bar.Width = 160;
             bar.Height = 45;
             bar.Value = Clamp(bar, (int)(startDeg * 10f));
-            bar.Scroll += new EventHandler(OnBarScroll);
-            bar.MouseUp += new MouseEventHandler(OnBarMouseUp);
+            bar.Scroll += OnBarScroll;
+            bar.MouseUp += OnBarMouseUp;
 
             box = new BigNumericUpDown();
             box.DecimalPlaces = 1;
@@ -105,7 +105,7 @@ namespace RoboSharpControl
             box.Location = new Point(520, 28);
             box.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             box.Value = (decimal)startDeg;
-            box.ValueChanged += new EventHandler(OnBoxChanged);
+            box.ValueChanged += OnBoxChanged;
 
             Controls.Add(nameLabel);
             Controls.Add(liveLabel);
@@ -147,8 +147,8 @@ namespace RoboSharpControl
             {
                 maxTenth = minTenth + 1;
             }
-            decimal minDec = (decimal)minTenth / 10M;
-            decimal maxDec = (decimal)maxTenth / 10M;
+            decimal minDec = minTenth / 10M;
+            decimal maxDec = maxTenth / 10M;
 
             syncing = true;
             if (box.Minimum > minDec)
@@ -206,7 +206,7 @@ namespace RoboSharpControl
             {
                 step = step * fast;
             }
-            float next = ValueDeg + step * (float)direction;
+            float next = ValueDeg + step * direction;
             if (shift)
             {
                 float lo = FastJogLowDeg;

@@ -844,8 +844,7 @@ namespace RoboSharpControl
                 return;
             for (int a = 0; a < 6; a++)
             {
-                string key = axes[a].ToString();
-                key = key + "=";
+                string key = axes[a] + "=";
                 int posn = line.IndexOf(key, StringComparison.Ordinal);
                 if (posn < 0)
                     continue;
@@ -895,8 +894,7 @@ namespace RoboSharpControl
                 return;
             for (int a = 0; a < 6; a++)
             {
-                string key = axes[a].ToString();
-                key = key + "=";
+                string key = axes[a] + "=";
                 int posn = line.IndexOf(key, StringComparison.Ordinal);
                 if (posn < 0)
                     continue;
