@@ -379,7 +379,6 @@ namespace RoboSharpControl
             poseBox.HideSelection = false;
             poseBox.ScrollBars = RichTextBoxScrollBars.Both;
             poseBox.BorderStyle = BorderStyle.None;
-            poseBox.HideSelection = false;
             poseBox.BackColor = Color.Black;
             poseBox.ForeColor = Color.FromArgb(230, 230, 230);
             poseBox.TextChanged += OnPoseTextChanged;
@@ -1256,7 +1255,6 @@ namespace RoboSharpControl
             Label l = new Label();
             l.Text = text;
             l.Dock = DockStyle.Top;
-            l.Height = 24;
             l.TextAlign = ContentAlignment.BottomLeft;
             l.Padding = new Padding(8, 0, 0, 0);
             l.Height = 32;

@@ -668,7 +668,6 @@ namespace RoboSharpControl
                 "MODE: Stepper=STEP+DIR, SERVO=PWM.  DIR: CW/CCW.  Home: Low/High/None.";
             hint.Font = UiStyle.Face;
             hint.AutoSize = false;
-            hint.Location = new Point(224, 12);
             hint.Size = new Size(700, 64);
 
             Label jogLabel = new Label();
@@ -706,7 +705,6 @@ namespace RoboSharpControl
                     JogStepDeg = 1f;
                 }
             };
-            hint.Location = new Point(380, 12);
 
             goHomeAllBtn = new Button();
             goHomeAllBtn.Text = "GO HOME ALL";
@@ -968,8 +966,6 @@ namespace RoboSharpControl
             root.Controls.Add(subTabRow, 0, 1);
             root.Controls.Add(tabHost, 0, 2);
             root.Controls.Add(top, 0, 3);
-            subTabRow.Dock = DockStyle.Fill;
-            top.Dock = DockStyle.Fill;
             Controls.Add(root);
             ShowAxisSheet();
         }
