@@ -88,9 +88,9 @@ namespace RoboSharpControl
             }
 
             report.AppendLine("PASS max joint step " + maxStep.ToString("0.00", CultureInfo.InvariantCulture) + " deg");
-            string path2 = WriteReport(report);
+            string reportPath = WriteReport(report);
             Console.WriteLine(report.ToString());
-            Console.WriteLine("wrote " + path2);
+            Console.WriteLine("wrote " + reportPath);
             return true;
         }
 

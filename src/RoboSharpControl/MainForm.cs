@@ -13,7 +13,7 @@ using System.Windows.Forms;
 namespace RoboSharpControl
 {
     /// <summary>
-    /// 3D arm model plus Robot743 serial control for the F743 board.
+    /// 3D arm model plus Robot743 serial control for the H743 board.
     /// </summary>
     internal sealed class MainForm : Form
     {
@@ -794,10 +794,10 @@ namespace RoboSharpControl
             grid.RowStyles.Add(new RowStyle(SizeType.Absolute, 24));
             for (int r = 0; r < 6; r++)
                 grid.RowStyles.Add(new RowStyle(SizeType.Percent, 16.6f));
-            string[] head5 = new string[]{"axis","743 pulses","407 CNT","err","PWM µs"};
+            string[] headers = new string[]{"axis","743 pulses","407 CNT","err","PWM µs"};
             for (int c = 0; c < 5; c++)
             {
-                Label h = PulseCell(head5[c], Color.FromArgb(160, 180, 200), UiStyle.Face);
+                Label h = PulseCell(headers[c], Color.FromArgb(160, 180, 200), UiStyle.Face);
                 grid.Controls.Add(h, c, 0);
             }
             string[] axis = new string[]{"X J1","Y J2","Z J3","A J4","B J5","C J6"};
@@ -838,12 +838,12 @@ namespace RoboSharpControl
 
         private void ApplyPulseLine(string line)
         {
-            char[] axes = new char[] { 'X', 'Y', 'Z', 'A', 'B', 'C' };
+            char[] letters = new char[] { 'X', 'Y', 'Z', 'A', 'B', 'C' };
             if (pulse743 == null)
                 return;
             for (int a = 0; a < 6; a++)
             {
-                string key = axes[a] + "=";
+                string key = letters[a] + "=";
                 int posn = line.IndexOf(key, StringComparison.Ordinal);
                 if (posn < 0)
                     continue;
@@ -888,12 +888,12 @@ namespace RoboSharpControl
         }
         private void ApplyPwmLine(string line)
         {
-            char[] axes = new char[] { 'X', 'Y', 'Z', 'A', 'B', 'C' };
+            char[] letters = new char[] { 'X', 'Y', 'Z', 'A', 'B', 'C' };
             if (pulsePwm == null)
                 return;
             for (int a = 0; a < 6; a++)
             {
-                string key = axes[a] + "=";
+                string key = letters[a] + "=";
                 int posn = line.IndexOf(key, StringComparison.Ordinal);
                 if (posn < 0)
                     continue;
@@ -2543,8 +2543,8 @@ namespace RoboSharpControl
             int i = pos + 1;
             while (i < text.Length)
             {
-                char z = text[i];
-                if (char.IsLetterOrDigit(z) || z == '.' || z == '-' || z == '+')
+                char ch = text[i];
+                if (char.IsLetterOrDigit(ch) || ch == '.' || ch == '-' || ch == '+')
                 {
                     i++;
                     continue;
