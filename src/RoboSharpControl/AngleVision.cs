@@ -61,6 +61,8 @@ namespace RoboSharpControl
             {
                 HttpWebResponse failed = ex.Response as HttpWebResponse;
                 read.Error = failed != null ? "HTTP " + ((int)failed.StatusCode).ToString(CultureInfo.InvariantCulture) + " " + failed.StatusDescription : ex.Message;
+                if (ex.Response != null)
+                    ex.Response.Close();
                 return read;
             }
             catch (Exception ex)

@@ -94,6 +94,16 @@ namespace RoboSharpControl
                 }
                 catch
                 {
+                    try
+                    {
+                        if (onFinished != null)
+                        {
+                            owner.BeginInvoke(onFinished);
+                        }
+                    }
+                    catch
+                    {
+                    }
                 }
             });
             worker.IsBackground = true;
@@ -274,6 +284,7 @@ namespace RoboSharpControl
                         output.AppendLine("CLI timeout");
                         return false;
                     }
+                    proc.WaitForExit();
                     return proc.ExitCode == 0;
                 }
             }

@@ -89,7 +89,6 @@ namespace RoboSharpControl
 
             report.AppendLine("PASS max joint step " + maxStep.ToString("0.00", CultureInfo.InvariantCulture) + " deg");
             string reportPath = WriteReport(report);
-            Console.WriteLine(report.ToString());
             Console.WriteLine("wrote " + reportPath);
             return true;
         }

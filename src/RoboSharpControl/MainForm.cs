@@ -2098,6 +2098,8 @@ namespace RoboSharpControl
             {
                 if (i >= lineA && i <= lineB)
                     continue;
+                if (i == lines.Length - 1 && lines[i].Length == 0)
+                    break;
                 fresh.AppendLine(lines[i]);
             }
             poseBox.Text = fresh.ToString();
@@ -2408,7 +2410,7 @@ namespace RoboSharpControl
             // Rapid G0 / feed G1 only. G28 / G90 / G91 must not start a same-line M0.
             if (t[0] != 'G' && t[0] != 'g')
                 return false;
-            return t[1] == '0' || t[1] == '1';
+            return t[1] == '0' || (t[1] == '1' && (t.Length == 2 || !char.IsDigit(t[2])));
         }
 
         private static bool IsG28Line(string line)
@@ -2964,6 +2966,9 @@ namespace RoboSharpControl
             StringBuilder built = new StringBuilder();
             for (int i = 0; i < raw.Length; i++)
             {
+                // A text ending in a newline has an empty last line.
+                if (i == raw.Length - 1 && raw[i].Length == 0)
+                    break;
                 built.AppendLine(raw[i]);
                 string cmd = StripGcodeComment(raw[i]);
                 if (!GcodeLineIsMove(cmd))

@@ -128,7 +128,8 @@ namespace RoboSharpControl {
             lock (gate)
             {
                 txQueue.Clear();
-                waitingAck = false;
+                waitingAck = true;
+                ackWaitStarted = DateTime.UtcNow;
             }
             WriteLine(line);
         }

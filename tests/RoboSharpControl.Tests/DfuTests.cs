@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using System.Windows.Forms;
 using Xunit;
@@ -41,11 +42,13 @@ namespace RoboSharpControl.Tests
                 using (Form owner = new Form())
                 {
                     owner.Show();
-                    DfuUpdate.Run(owner, DfuBoard.H743, image, null);
+                    bool finished = false;
+                    DfuUpdate.Run(owner, DfuBoard.H743, image, delegate { finished = true; });
                     owner.OwnedForms[0].Close();
                     string dfu = Path.Combine(StandIn.Temp, "dfu");
-                    Assert.True(StandIn.Pump(() => File.ReadAllText(Path.Combine(dfu, "H743.flash")) == "RoboGrok H743 firmware image 2" &&
-                        !File.Exists(Path.Combine(dfu, "H743.dfu-mode")), 30000));
+                    Assert.True(StandIn.Pump(() => finished, 30000));
+                    Assert.Equal("RoboGrok H743 firmware image 2", File.ReadAllText(Path.Combine(dfu, "H743.flash")));
+                    Assert.False(File.Exists(Path.Combine(dfu, "H743.dfu-mode")));
                 }
             }
         }
@@ -54,6 +57,15 @@ namespace RoboSharpControl.Tests
         public void MissingImageFails()
         {
             Assert.Equal("DFU failed: bin file not found", RunDfu(Path.Combine(StandIn.Temp, "none.dfu")));
+        }
+
+        [Fact]
+        public void CliOutputIsReadToTheEnd()
+        {
+            StringBuilder output = new StringBuilder();
+            MethodInfo capture = typeof(DfuUpdate).GetMethod("RunCliCapture", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.True((bool)capture.Invoke(null, new object[] { "/usr/bin/seq", "1 20000", output, 12000 }));
+            Assert.EndsWith("\n20000\n", output.ToString().Replace("\r", ""));
         }
 
         private static string RunDfu(string image)

@@ -15,7 +15,20 @@ namespace RoboSharpControl.Tests
         [Fact]
         public void LineSimPassesAndWritesItsReport()
         {
-            Assert.True(LineSim.Run());
+            StringWriter console = new StringWriter();
+            TextWriter standardOut = Console.Out;
+            Console.SetOut(console);
+            try
+            {
+                Assert.True(LineSim.Run());
+            }
+            finally
+            {
+                Console.SetOut(standardOut);
+            }
+            // The report is printed once.
+            string printed = console.ToString();
+            Assert.Equal(printed.IndexOf("PASS", StringComparison.Ordinal), printed.LastIndexOf("PASS", StringComparison.Ordinal));
             string report = File.ReadAllText(Path.Combine(Path.GetTempPath(), "RoboSharpLineSim.txt"));
             Assert.StartsWith("waypoints 24", report);
             Assert.Contains("PASS max joint step", report);

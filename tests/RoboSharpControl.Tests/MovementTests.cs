@@ -84,7 +84,7 @@ namespace RoboSharpControl.Tests
             Assert.Contains("G-code Play: not connected", log.Text);
 
             Connect();
-            gcode.Text = "G90\nG0 X10 F40\nG28 S1 X0\nG0 X5 F40\n";
+            gcode.Text = "G90\nG17\nG0 X10 F40\nG28 S1 X0\nG0 X5 F40\n";
             StandIn.Call(form, "OnPlay", null, EventArgs.Empty);
             Assert.True(StandIn.Pump(paused, 3000));
             StandIn.Pump(() => false, 500);
@@ -100,6 +100,8 @@ namespace RoboSharpControl.Tests
             StandIn.Call(form, "OnResumeGcode", null, EventArgs.Empty);
             Assert.True(StandIn.Pump(() => (int)StandIn.Field(form, "playIndex") < 0, 3000));
             Assert.True(((Button)StandIn.Field(form, "gcodeRunButton")).Enabled);
+            // M0 follows the moves only (G17 is no move), and no empty line is added.
+            Assert.Equal("G90\nG17\nG0 X10 F40\nM0\nG28 S1 X0\nG0 X5 F40\nM0\n", gcode.Text.Replace("\r", ""));
         }
 
         [Fact]
@@ -136,6 +138,11 @@ namespace RoboSharpControl.Tests
             StandIn.SetField(form, "poseMarkStart", start);
             StandIn.SetField(form, "poseMarkLen", points.GetFirstCharIndexFromLine(2) - start);
             Assert.Equal(new int[] { 1 }, StandIn.Call(form, "SelectedPoseOrder"));
+
+            // Delete takes the point's line and adds no empty line.
+            StandIn.Call(form, "OnDeletePose", null, EventArgs.Empty);
+            Assert.Equal("P1  J1=10.000  J2=0.000  J3=0.000  J4=0.000  G=0.000  F=40.000\nP3  J1=30.000  J2=0.000  J3=0.000  J4=0.000  G=0.000  F=40.000\n",
+                points.Text.Replace("\r", ""));
         }
 
         [Fact]

@@ -48,6 +48,14 @@ namespace RoboSharpControl.Tests
                 Assert.False(robot.IsBusy);
                 robot.EnqueueLine("G0 X7");
                 Assert.True(StandIn.Pump(() => j1 == 7f, 3000));
+
+                // A line sent at once holds the queue until its ACK, as a queued line does.
+                robot.SendImmediate("M0");
+                robot.EnqueueLine("G0 X3 F40");
+                Thread.Sleep(400);
+                Assert.Equal(1, robot.QueuedCount);
+                robot.Resume();
+                Assert.True(StandIn.Pump(() => j1 == 3f && !robot.IsBusy, 3000));
             }
         }
     }
